@@ -16,6 +16,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Tag = NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects.Tag;
 
 namespace NationalInstruments.Skyline.JournalClient
 {
