@@ -100,9 +100,9 @@ namespace NationalInstruments.Skyline.JournalClient
                 return new Error(TagErrorCodes.InvalidConfiguration);
             }
 
-            // The password is URL-encoded so characters such as '@' or ':' cannot break the
-            // connection string. The user name is inserted as is.
-            string mongoConnectionString = "mongodb://" + user + ":" + WebUtility.UrlEncode(pw) + "@" + host + ":" + port + "/" + db;
+            // The user name and password are URL-encoded so characters such as '@' or ':' cannot
+            // break the connection string.
+            string mongoConnectionString = "mongodb://" + WebUtility.UrlEncode(user) + ":" + WebUtility.UrlEncode(pw) + "@" + host + ":" + port + "/" + db;
             _client = new MongoClient(!string.IsNullOrEmpty(mongoConnectionString) ? mongoConnectionString : DefaultMongoConnectionString);
             _database = _client.GetDatabase(!string.IsNullOrEmpty(db) ? db : DefaultMongoDatabase);
             _tagJournal = _database.GetCollection<TagIngestionJournalEntry>("tag_ingestion_journal");
@@ -146,16 +146,19 @@ namespace NationalInstruments.Skyline.JournalClient
         {
             var message = generic.ToTagNewJournalsWrittenBroadcast();
             // when handling messages normally, we just wait for the processing to finish so that the return messages are in order
-            if (_startingUp)
+            lock (_messagesReceivedDuringStartup)
             {
-                // During startup, add these to a queue to be processed by the startup work thread after we finish the existing work
-                _messagesReceivedDuringStartup.Add(message);
-            }
-            else
-            {
-                // Blocking here keeps broadcasts handled one at a time, in the order the callback
-                // receives them.
-                ProcessOneJournalBroadcast(message).Wait();
+                if (_startingUp)
+                {
+                    // During startup, add these to a queue to be processed by the startup work thread after we finish the existing work
+                    _messagesReceivedDuringStartup.Add(message);
+                }
+                else
+                {
+                    // Blocking here keeps broadcasts handled one at a time, in the order the callback
+                    // receives them.
+                    ProcessOneJournalBroadcast(message).Wait();
+                }
             }
         }
 
@@ -171,15 +174,17 @@ namespace NationalInstruments.Skyline.JournalClient
             while (!_abortStartupProcessing)
             {
                 TagNewJournalsWrittenBroadcast broadcast;
-                if (!_messagesReceivedDuringStartup.TryTake(out broadcast))
+                lock (_messagesReceivedDuringStartup)
                 {
-                    break;
+                    if (!_messagesReceivedDuringStartup.TryTake(out broadcast))
+                    {
+                        _startingUp = false;
+                        break;
+                    }
                 }
                 ProcessOneJournalBroadcast(broadcast).Wait();
             }
-            // From here on the callback processes broadcasts itself. A broadcast added to the
-            // queue after the last TryTake but before this flag is cleared stays in the queue and
-            // is not taken by this thread.
+            // From here on the callback processes broadcasts itself.
             _startingUp = false;
 
             TraceLogger.Log(_traceInfo, "Startup processing complete");
@@ -190,9 +195,7 @@ namespace NationalInstruments.Skyline.JournalClient
             int documentCount = 0;
             int updateCount = 0;
 
-            // An empty filter matches the whole collection; entries already seen are skipped one
-            // by one in InternalProcessJournalEntry rather than excluded by the query.
-            var unprocessed = _tagJournal.Find(new BsonDocument()).Sort(Builders<TagIngestionJournalEntry>.Sort.Ascending(j => j.CreatedAt));
+            var unprocessed = _tagJournal.Find(new BsonDocument("SeenBy", new BsonDocument("$ne", ServiceName))).Sort(Builders<TagIngestionJournalEntry>.Sort.Ascending(j => j.CreatedAt));
 
             // ForEachAsync starts the async callback for each document without awaiting its task,
             // so entries may be processed concurrently and out of CreatedAt order; the counters
@@ -203,13 +206,12 @@ namespace NationalInstruments.Skyline.JournalClient
                            {
                                var count = await InternalProcessJournalEntry(document).ConfigureAwait(false);
                                var current = Interlocked.Increment(ref documentCount);
-                               // Logs progress every 100th entry. The count shown is that entry's
-                               // own update count, not a running total.
+                               var total = Interlocked.Add(ref updateCount, count);
+                               // Logs progress every 100th entry.
                                if (current % 100 == 0)
                                {
-                                   TraceLogger.Log(_traceInfo, "Startup {0}: {1} value updates", current, count);
+                                   TraceLogger.Log(_traceInfo, "Startup {0}: {1} value updates", current, total);
                                }
-                               Interlocked.Add(ref updateCount, count);
                            })
                       .ConfigureAwait(false);
 
@@ -221,10 +223,10 @@ namespace NationalInstruments.Skyline.JournalClient
         private async Task ProcessOneJournalBroadcast(TagNewJournalsWrittenBroadcast message)
         {
             int updateCount = 0;
+            int journalCount = 0;
 
             // Fetches only the entries named in the broadcast, oldest first. Ids not found in the
-            // collection are simply absent from the results, but the log below still counts every
-            // id in the broadcast.
+            // collection are simply absent from the results.
             var journals = _tagJournal.Find(Builders<TagIngestionJournalEntry>.Filter.In(j => j.Id, message.JournalIds))
                                       .SortBy(j => j.CreatedAt);
 
@@ -233,10 +235,11 @@ namespace NationalInstruments.Skyline.JournalClient
                            {
                                var count = await InternalProcessJournalEntry(document).ConfigureAwait(false);
                                Interlocked.Add(ref updateCount, count);
+                               Interlocked.Increment(ref journalCount);
                            })
                       .ConfigureAwait(false);
 
-            TraceLogger.Log(_traceInfo, "{0}: {1} journals, {2} total value updates", ++_messagesHandledCount, message.JournalIds.Count, updateCount);
+            TraceLogger.Log(_traceInfo, "{0}: {1} journals, {2} total value updates", ++_messagesHandledCount, journalCount, updateCount);
         }
 
         /// <summary>
