@@ -1,30 +1,23 @@
-// Stand-in for the MongoDB server: loopback only, collections in memory, the commands the journal's driver sends.
+// Stand-in for the MongoDB server: loopback only, collections in memory.
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 
-byte[] salt = RandomNumberGenerator.GetBytes(16);
-byte[] saltedPassword = Rfc2898DeriveBytes.Pbkdf2(args[2], salt, 4096, HashAlgorithmName.SHA256, 32);
+byte[] salt = RandomNumberGenerator.GetBytes(16), saltedPassword = Rfc2898DeriveBytes.Pbkdf2(args[2], salt, 4096, HashAlgorithmName.SHA256, 32);
 var collections = new Dictionary<string, List<BsonDocument>>();
 var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[0]));
 listener.Start();
 while (true)
 {
     var client = listener.AcceptTcpClient();
-    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+    new Thread(() => Serve(client.GetStream())).Start();
 }
 
-void Serve(TcpClient client)
+void Serve(NetworkStream stream)
 {
-    using var stream = client.GetStream();
     var reader = new BinaryReader(stream);
     var scram = new Dictionary<string, string>();
     try
@@ -33,40 +26,20 @@ void Serve(TcpClient client)
         {
             int length = reader.ReadInt32(), requestId = reader.ReadInt32(), responseTo = reader.ReadInt32(), opCode = reader.ReadInt32();
             var body = reader.ReadBytes(length - 16);
-            if (opCode == 2004)
+            // OP_QUERY (2004) carries only the first hello, answered by OP_REPLY (1); the rest is OP_MSG (2013).
+            var command = Read(body, opCode == 2004 ? Array.IndexOf(body, (byte)0, 4) + 9 : 5);
+            for (int at = 5 + BitConverter.ToInt32(body, 5), end; opCode == 2013 && at < body.Length; at = end)
             {
-                int at = Array.IndexOf(body, (byte)0, 4) + 9;
-                var prefix = new byte[20];
-                prefix[16] = 1;
-                Send(stream, requestId, 1, prefix, Handle(ReadDocument(body, at), scram));
-                continue;
-            }
-            BsonDocument command = null;
-            var sequences = new List<(string, BsonArray)>();
-            for (int at = 4, end = body.Length - ((body[0] & 1) != 0 ? 4 : 0); at < end;)
-            {
-                int size = BitConverter.ToInt32(body, at + 1);
-                if (body[at] == 0)
+                end = at + 1 + BitConverter.ToInt32(body, at + 1);
+                int p = Array.IndexOf(body, (byte)0, at + 5) + 1;
+                var documents = command[Encoding.UTF8.GetString(body, at + 5, p - at - 6)] = new BsonArray();
+                for (; p < end; p += BitConverter.ToInt32(body, p))
                 {
-                    command = ReadDocument(body, at + 1);
+                    documents.AsBsonArray.Add(Read(body, p));
                 }
-                else
-                {
-                    int nameEnd = Array.IndexOf(body, (byte)0, at + 5);
-                    var documents = new BsonArray();
-                    for (int p = nameEnd + 1; p < at + 1 + size; p += BitConverter.ToInt32(body, p))
-                    {
-                        documents.Add(ReadDocument(body, p));
-                    }
-                    sequences.Add((Encoding.UTF8.GetString(body, at + 5, nameEnd - at - 5), documents));
-                }
-                at += 1 + size;
             }
-            foreach (var (name, documents) in sequences)
-            {
-                command[name] = documents;
-            }
-            Send(stream, requestId, 2013, new byte[5], Handle(command, scram));
+            byte[] reply = Handle(command, scram).ToBson(), prefix = opCode == 2004 ? [.. new byte[16], 1, 0, 0, 0] : new byte[5];
+            stream.Write([.. BitConverter.GetBytes(16 + prefix.Length + reply.Length), 0, 0, 0, 0, .. BitConverter.GetBytes(requestId), .. BitConverter.GetBytes(opCode == 2004 ? 1 : 2013), .. prefix, .. reply]);
         }
     }
     catch (IOException)
@@ -74,155 +47,79 @@ void Serve(TcpClient client)
     }
 }
 
-BsonDocument ReadDocument(byte[] body, int at) => BsonSerializer.Deserialize<BsonDocument>(new MemoryStream(body, at, BitConverter.ToInt32(body, at)));
+BsonDocument Read(byte[] body, int at) => BsonSerializer.Deserialize<BsonDocument>(new MemoryStream(body, at, BitConverter.ToInt32(body, at)));
 
-void Send(NetworkStream stream, int responseTo, int opCode, byte[] prefix, BsonDocument reply)
-{
-    var bson = reply.ToBson();
-    var message = new MemoryStream();
-    var writer = new BinaryWriter(message);
-    writer.Write(16 + prefix.Length + bson.Length);
-    writer.Write(0);
-    writer.Write(responseTo);
-    writer.Write(opCode);
-    writer.Write(prefix);
-    writer.Write(bson);
-    stream.Write(message.ToArray());
-}
+BsonDocument Ok(BsonDocument reply) => reply.Add("ok", 1);
 
-BsonDocument Error(int code, string message) => new BsonDocument { { "ok", 0 }, { "errmsg", message }, { "code", code } };
+BsonDocument Error(int code, string message) => new() { { "ok", 0 }, { "errmsg", message }, { "code", code } };
 
-BsonDocument Sasl(string payload, bool done)
-    => new BsonDocument { { "conversationId", 1 }, { "done", done }, { "payload", new BsonBinaryData(Encoding.UTF8.GetBytes(payload)) }, { "ok", 1 } };
+BsonDocument Sasl(string payload) => Ok(new() { { "conversationId", 1 }, { "done", payload.StartsWith("v=") }, { "payload", new BsonBinaryData(Encoding.UTF8.GetBytes(payload)) } });
 
 byte[] Hmac(byte[] key, string text) => HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(text));
 
+IEnumerable<BsonDocument> Matching(List<BsonDocument> documents, BsonValue filter) => documents.Where(document => filter.AsBsonDocument.All(condition =>
+{
+    var value = document.GetValue(condition.Name, BsonNull.Value);
+    bool Equal(BsonValue expected) => value == expected || (value is BsonArray array && array.Contains(expected));
+    var op = condition.Value as BsonDocument;
+    return op?.GetElement(0).Name switch { "$in" => op[0].AsBsonArray.Any(Equal), "$ne" => !Equal(op[0]), _ => Equal(condition.Value) };
+}));
+
 BsonDocument Handle(BsonDocument command, Dictionary<string, string> scram)
 {
-    string name = command.GetElement(0).Name;
-    string text = command.Contains("payload") ? Encoding.UTF8.GetString(command["payload"].AsByteArray) : null;
+    string name = command.GetElement(0).Name, text = command.Contains("payload") ? Encoding.UTF8.GetString(command["payload"].AsByteArray) : "";
     switch (name)
     {
-        case "hello":
-        case "isMaster":
-        case "ismaster":
-            return new BsonDocument
+        case "hello" or "isMaster":
+            return Ok(new()
             {
-                { "ok", 1 }, { "isWritablePrimary", true }, { "helloOk", true }, { "maxWireVersion", 17 }, { "minWireVersion", 0 },
-                { "maxBsonObjectSize", 16 * 1024 * 1024 }, { "maxMessageSizeBytes", 48000000 }, { "maxWriteBatchSize", 100000 },
-                { "saslSupportedMechs", new BsonArray { "SCRAM-SHA-256" } }
-            };
+                { "isWritablePrimary", true }, { "helloOk", true }, { "maxWireVersion", 17 }, { "minWireVersion", 0 }, { "maxBsonObjectSize", 16 << 20 },
+                { "maxMessageSizeBytes", 48000000 }, { "maxWriteBatchSize", 100000 }, { "saslSupportedMechs", new BsonArray { "SCRAM-SHA-256" } }
+            });
         case "saslStart":
-            scram["bare"] = text.Substring(text.IndexOf(',', text.IndexOf(',') + 1) + 1);
-            var fields = scram["bare"].Split(',').ToDictionary(f => f.Substring(0, 1), f => f.Substring(2));
-            if (fields["n"].Replace("=2C", ",").Replace("=3D", "=") != args[1])
-            {
-                return Error(18, "Authentication failed.");
-            }
-            scram["nonce"] = fields["r"] + Convert.ToBase64String(RandomNumberGenerator.GetBytes(18));
-            scram["first"] = $"r={scram["nonce"]},s={Convert.ToBase64String(salt)},i=4096";
-            return Sasl(scram["first"], false);
+            var fields = (scram["bare"] = text.Substring(text.IndexOf(",,") + 2)).Split(',').ToDictionary(f => f[0], f => f.Substring(2));
+            scram["first"] = $"r={fields['r']}{Convert.ToBase64String(RandomNumberGenerator.GetBytes(18))},s={Convert.ToBase64String(salt)},i=4096";
+            return fields['n'].Replace("=2C", ",").Replace("=3D", "=") == args[1] ? Sasl(scram["first"]) : Error(18, "Authentication failed.");
         case "saslContinue":
-            if (scram.ContainsKey("done"))
-            {
-                return Sasl("", true);
-            }
-            string withoutProof = text.Substring(0, text.IndexOf(",p="));
-            string authMessage = scram["bare"] + "," + scram["first"] + "," + withoutProof;
-            byte[] storedKey = SHA256.HashData(Hmac(saltedPassword, "Client Key"));
-            byte[] clientKey = Convert.FromBase64String(text.Substring(withoutProof.Length + 3));
-            byte[] signature = Hmac(storedKey, authMessage);
-            for (int i = 0; i < clientKey.Length && i < signature.Length; i++)
-            {
-                clientKey[i] ^= signature[i];
-            }
-            if (!withoutProof.EndsWith(",r=" + scram["nonce"]) || !SHA256.HashData(clientKey).SequenceEqual(storedKey))
+            string withoutProof = text.Substring(0, text.IndexOf(",p=")), authMessage = $"{scram["bare"]},{scram["first"]},{withoutProof}";
+            byte[] storedKey = SHA256.HashData(Hmac(saltedPassword, "Client Key")), signature = Hmac(storedKey, authMessage);
+            var clientKey = Convert.FromBase64String(text.Substring(withoutProof.Length + 3)).Select((b, i) => (byte)(b ^ signature[i % 32])).ToArray();
+            if (!scram["first"].StartsWith(withoutProof.Substring(withoutProof.IndexOf("r=")) + ",") || !SHA256.HashData(clientKey).SequenceEqual(storedKey))
             {
                 return Error(18, "Authentication failed.");
             }
-            scram["done"] = "";
-            return Sasl("v=" + Convert.ToBase64String(Hmac(Hmac(saltedPassword, "Server Key"), authMessage)), true);
+            return Sasl("v=" + Convert.ToBase64String(Hmac(Hmac(saltedPassword, "Server Key"), authMessage)));
         case "endSessions":
-            return new BsonDocument("ok", 1);
-        case "insert":
-        case "find":
-        case "update":
-        case "delete":
-            break;
-        default:
+            return Ok(new());
+        case not ("insert" or "find" or "update" or "delete"):
             return Error(59, $"no such command: '{name}'");
     }
     lock (collections)
     {
-        string key = command["$db"].AsString + "." + command[0].AsString;
-        if (!collections.TryGetValue(key, out var documents))
+        string key = command["$db"] + "." + command[0];
+        var documents = collections.TryGetValue(key, out var found) ? found : collections[key] = new();
+        if (name == "find")
         {
-            collections[key] = documents = new List<BsonDocument>();
+            var sort = command.GetValue("sort", new BsonDocument()).AsBsonDocument.FirstOrDefault();
+            var results = Matching(documents, command.GetValue("filter", new BsonDocument())).OrderBy(d => sort.Name == null ? 0 : d.GetValue(sort.Name, BsonNull.Value));
+            var cursor = new BsonDocument { { "firstBatch", new BsonArray(results) }, { "id", 0L }, { "ns", key } };
+            return Ok(new("cursor", cursor));
         }
         int n = 0;
-        switch (name)
+        foreach (BsonDocument item in command[name == "insert" ? "documents" : name + "s"].AsBsonArray)
         {
-            case "insert":
-                documents.AddRange(command["documents"].AsBsonArray.Select(d => d.AsBsonDocument));
-                return new BsonDocument { { "n", command["documents"].AsBsonArray.Count }, { "ok", 1 } };
-            case "find":
-                var found = documents.Where(d => Matches(d, command.GetValue("filter", new BsonDocument()).AsBsonDocument));
-                if (command.GetValue("sort", new BsonDocument()).AsBsonDocument.ElementCount > 0)
+            var targets = name == "insert" ? [item] : Matching(documents, item["q"]).Take(item.GetValue("multi", false).ToBoolean() || item.GetValue("limit", 1).ToInt32() == 0 ? int.MaxValue : 1).ToList();
+            n += name == "insert" ? 1 : name == "delete" ? documents.RemoveAll(targets.Contains) : targets.Count;
+            foreach (var target in name == "update" ? targets : [])
+            {
+                target.Merge(item["u"].AsBsonDocument.GetValue("$set", new BsonDocument()).AsBsonDocument, true);
+                foreach (var field in item["u"].AsBsonDocument.GetValue("$push", new BsonDocument()).AsBsonDocument)
                 {
-                    var sort = command["sort"].AsBsonDocument.GetElement(0);
-                    found = sort.Value.ToInt32() > 0 ? found.OrderBy(d => d.GetValue(sort.Name, BsonNull.Value)) : found.OrderByDescending(d => d.GetValue(sort.Name, BsonNull.Value));
+                    target[field.Name] = new BsonArray(target.GetValue(field.Name, new BsonArray()).AsBsonArray) { field.Value };
                 }
-                var cursor = new BsonDocument { { "firstBatch", new BsonArray(found) }, { "id", 0L }, { "ns", key } };
-                return new BsonDocument { { "cursor", cursor }, { "ok", 1 } };
-            case "update":
-                foreach (BsonDocument update in command["updates"].AsBsonArray)
-                {
-                    var targets = documents.Where(d => Matches(d, update["q"].AsBsonDocument)).Take(update.GetValue("multi", false).ToBoolean() ? int.MaxValue : 1).ToList();
-                    foreach (var target in targets)
-                    {
-                        foreach (var change in update["u"].AsBsonDocument)
-                        {
-                            foreach (var field in change.Value.AsBsonDocument)
-                            {
-                                if (change.Name == "$push")
-                                {
-                                    target[field.Name] = new BsonArray(target.GetValue(field.Name, new BsonArray()).AsBsonArray) { field.Value };
-                                }
-                                else if (change.Name == "$set")
-                                {
-                                    target[field.Name] = field.Value;
-                                }
-                            }
-                        }
-                    }
-                    n += targets.Count;
-                }
-                return new BsonDocument { { "n", n }, { "nModified", n }, { "ok", 1 } };
-            default:
-                foreach (BsonDocument delete in command["deletes"].AsBsonArray)
-                {
-                    var targets = documents.Where(d => Matches(d, delete["q"].AsBsonDocument)).Take(delete["limit"].ToInt32() == 1 ? 1 : int.MaxValue).ToList();
-                    documents.RemoveAll(targets.Contains);
-                    n += targets.Count;
-                }
-                return new BsonDocument { { "n", n }, { "ok", 1 } };
+            }
+            documents.AddRange(name == "insert" ? targets : []);
         }
+        return Ok(new() { { "n", n }, { "nModified", n } });
     }
 }
-
-bool Matches(BsonDocument document, BsonDocument filter) => filter.All(condition =>
-{
-    var value = document.GetValue(condition.Name, BsonNull.Value);
-    if (condition.Value is BsonDocument op && op.ElementCount == 1 && op.GetElement(0).Name.StartsWith("$"))
-    {
-        return op.GetElement(0).Name switch
-        {
-            "$in" => op[0].AsBsonArray.Any(v => Equal(value, v)),
-            "$ne" => !Equal(value, op[0]),
-            _ => false
-        };
-    }
-    return Equal(value, condition.Value);
-});
-
-bool Equal(BsonValue value, BsonValue expected) => value == expected || (value is BsonArray array && array.Contains(expected));
