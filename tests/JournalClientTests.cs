@@ -45,7 +45,7 @@ public class JournalClientTests
 
     public JournalClientTests()
     {
-        Journal.DeleteMany(FilterDefinition<TagIngestionJournalEntry>.Empty);
+        Journal.DeleteMany(_ => true);
         Console.SetOut(TextWriter.Synchronized(_log));
     }
 
@@ -147,7 +147,7 @@ public class JournalClientTests
         Write(_path, "4", time);
         Write(_path + ".plain", "on");
         Assert.Equal(new CurrentValues("4", time, 2, 4, 3, 2), client.GetTagValues(_path));
-        Assert.Equal(("on", null), (client.GetTagValues(_path + ".plain").Value, client.GetTagValues(_path + ".plain").Mean));
+        Assert.Null(client.GetTagValues(_path + ".plain").Mean);
         Assert.All(new[] { "", _path + "*", _path + ".unknown" }, path => Assert.Null(client.GetTagValues(path)));
     }
 

@@ -73,7 +73,7 @@ BsonDocument Handle(BsonDocument command, Dictionary<string, string> scram)
         case "hello" or "isMaster":
             return Ok(new()
             {
-                { "isWritablePrimary", true }, { "helloOk", true }, { "maxWireVersion", 17 }, { "minWireVersion", 0 }, { "maxBsonObjectSize", 16 << 20 },
+                { "isWritablePrimary", true }, { "maxWireVersion", 17 }, { "minWireVersion", 0 }, { "maxBsonObjectSize", 16 << 20 },
                 { "maxMessageSizeBytes", 48000000 }, { "maxWriteBatchSize", 100000 }, { "saslSupportedMechs", new BsonArray { "SCRAM-SHA-256" } }
             });
         case "saslStart":
@@ -92,7 +92,7 @@ BsonDocument Handle(BsonDocument command, Dictionary<string, string> scram)
         case "endSessions":
             return Ok(new());
         case not ("insert" or "find" or "update" or "delete"):
-            return Error(59, $"no such command: '{name}'");
+            return Error(59, "no such command: " + name);
     }
     lock (collections)
     {
@@ -101,7 +101,8 @@ BsonDocument Handle(BsonDocument command, Dictionary<string, string> scram)
         if (name == "find")
         {
             var sort = command.GetValue("sort", new BsonDocument()).AsBsonDocument.FirstOrDefault();
-            var results = Matching(documents, command.GetValue("filter", new BsonDocument())).OrderBy(d => sort.Name == null ? 0 : d.GetValue(sort.Name, BsonNull.Value));
+            int Compare(BsonDocument a, BsonDocument b) => sort.Name == null ? 0 : a.GetValue(sort.Name, BsonNull.Value).CompareTo(b.GetValue(sort.Name, BsonNull.Value)) * sort.Value.ToInt32();
+            var results = Matching(documents, command.GetValue("filter", new BsonDocument())).Order(Comparer<BsonDocument>.Create(Compare));
             var cursor = new BsonDocument { { "firstBatch", new BsonArray(results) }, { "id", 0L }, { "ns", key } };
             return Ok(new("cursor", cursor));
         }

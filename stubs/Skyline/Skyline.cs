@@ -1,6 +1,5 @@
 // Stand-in for the platform: message bus, configuration, tracing, tag messages, tags in Redis, tag service.
 using MongoDB.Bson;
-using MongoDB.Driver;
 using NationalInstruments.Skyline.MessageBus;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
@@ -13,7 +12,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.Json;
 using static NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages.ConfigurationManagerService;
-using Tag = NationalInstruments.Skyline.SkylineMessageLibrary.TagMessageObjects.Tag;
 
 namespace NationalInstruments.Skyline.MessageBus.Interfaces
 {
@@ -214,7 +212,7 @@ namespace NationalInstruments.Skyline.TagIngestion
 
     public class TagIngestionService : ManagedServiceBase
     {
-        private IMongoCollection<TagIngestionJournalEntry> _journal;
+        private MongoDB.Driver.IMongoCollection<TagIngestionJournalEntry> _journal;
         private IDatabase _redis;
 
         public TagIngestionService(ManualResetEvent shutdownEvent)
@@ -228,8 +226,8 @@ namespace NationalInstruments.Skyline.TagIngestion
         {
             var section = GetSection(sections, "TagIngestion");
             string Mongo(string key) => Uri.EscapeDataString(GetValue(section, "Mongo." + key, ""));
-            var url = new MongoUrl($"mongodb://{Mongo("User")}:{Mongo("Password")}@{Mongo("Host")}:{Mongo("Port")}/{Mongo("Database")}");
-            _journal = new MongoClient(url).GetDatabase(url.DatabaseName).GetCollection<TagIngestionJournalEntry>("tag_ingestion_journal");
+            var url = new MongoDB.Driver.MongoUrl($"mongodb://{Mongo("User")}:{Mongo("Password")}@{Mongo("Host")}:{Mongo("Port")}/{Mongo("Database")}");
+            _journal = new MongoDB.Driver.MongoClient(url).GetDatabase(url.DatabaseName).GetCollection<TagIngestionJournalEntry>("tag_ingestion_journal");
             _redis = TagUtility.GetRedisConnection(section).GetDatabase();
             return null;
         }
