@@ -152,14 +152,12 @@ namespace NationalInstruments.Skyline.JournalClient
                 {
                     // During startup, add these to a queue to be processed by the startup work thread after we finish the existing work
                     _messagesReceivedDuringStartup.Add(message);
-                }
-                else
-                {
-                    // Blocking here keeps broadcasts handled one at a time, in the order the callback
-                    // receives them.
-                    ProcessOneJournalBroadcast(message).Wait();
+                    return;
                 }
             }
+            // Blocking here keeps broadcasts handled one at a time, in the order the callback
+            // receives them.
+            ProcessOneJournalBroadcast(message).Wait();
         }
 
         private void StartupProcessingThread()
