@@ -35,7 +35,7 @@ public class Recorder(string name = "JournalTest", bool hold = false) : TagJourn
 public class JournalClientTests
 {
     private static readonly Dictionary<string, string> Config = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText("Config/TagIngestion.json"));
-    private static readonly IMongoCollection<TagIngestionJournalEntry> Journal = new MongoClient($"mongodb://{Uri.EscapeDataString(Config["Mongo.User"])}:{Config["Mongo.Password"]}@localhost:{Config["Mongo.Port"]}/nitag")
+    private static readonly IMongoCollection<TagIngestionJournalEntry> Journal = new MongoClient($"mongodb://{Uri.EscapeDataString(Config["Mongo.User"])}:{Config["Mongo.Password"]}@{Config["Mongo.Host"]}:{Config["Mongo.Port"]}/{Config["Mongo.Database"]}")
         .GetDatabase(Config["Mongo.Database"]).GetCollection<TagIngestionJournalEntry>("tag_ingestion_journal");
     private static readonly TagIngestionService Service = new(new ManualResetEvent(false));
     private readonly string _path = Guid.NewGuid().ToString("N");
