@@ -55,12 +55,11 @@ namespace NationalInstruments.Skyline.JournalClient
 
         private static ManagedServiceBuilder GetServiceBuilder(string serviceName)
         {
-            var serviceBuilder = new ManagedServiceBuilder(serviceName)
+            return new ManagedServiceBuilder(serviceName)
             {
                 NoConfigurationRequest = false,
                 ConfigurationSections = new List<string> { "TagIngestion", serviceName }
             };
-            return serviceBuilder;
         }
 
         protected TagJournalClient(string serviceName, ManualResetEvent shutdownEvent)
